@@ -146,6 +146,7 @@ namespace XBoxISO
                         entry.StartSector = (int)(mysize + previous.StartSector);
                         modded = true;
                     }
+                    previous = entry;
                 }
             }
             return modded;
@@ -207,7 +208,7 @@ namespace XBoxISO
                     }
                     else
                     {
-                        size = (int)roundup2048(fsentry.LogicalFileSize) / 2048;
+                        size = (int)(roundup2048(fsentry.LogicalFileSize) / 2048);
                     }
 
                     
@@ -293,7 +294,7 @@ namespace XBoxISO
                     }
                     else
                     {
-                        size = (int)roundup2048(fsentry.LogicalFileSize) / 2048;
+                        size = (int)(roundup2048(fsentry.LogicalFileSize) / 2048);
                     }
 
                     while (true)
@@ -373,8 +374,8 @@ namespace XBoxISO
 
         /// <summary>
         /// Returns the gaps between entries, in sorted order, from StartSector to EndSector. Each
-        /// entry moves the cursor to its own end. Starting at 100 with entries at 100 (5 sectors)
-        /// and 110 (3), ending at 120, the holes are 105 (5) and 113 (7).
+        /// entry moves the cursor on to its own end, never back. Starting at 100 with entries at
+        /// 100 (5 sectors) and 110 (3), ending at 120, the holes are 105 (5) and 113 (7).
         /// </summary>
         public List<FSHole> FindFileSystemHoles(List<FileSystemEntry> fselist, int StartSector, int EndSector)
         {
@@ -391,7 +392,7 @@ namespace XBoxISO
                     FSHole h = new FSHole(sortedfs.StartSector - StartSector, StartSector);
                     holes.Add(h);
                 }
-                StartSector = sortedfs.StartSector + sortedfs.SizeInSectors;
+                StartSector = Math.Max(StartSector, sortedfs.StartSector + sortedfs.SizeInSectors);
 
                 
             }

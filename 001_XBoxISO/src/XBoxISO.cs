@@ -154,7 +154,7 @@ namespace XBoxISO
     /// Represents a mechanism which will pull files from another source. Maybe unnecessarily
     /// complex, but means that working with ISO files, or native filesystems is identical.
     /// </summary>
-    public abstract class FileSystemInStream
+    public abstract class InputFile
     {
         /// <summary>
         /// Gets a stream representing this files contents. Current position is undefined.
@@ -166,7 +166,7 @@ namespace XBoxISO
         /// <summary>
         /// Gets the attributes ascribed to this file.
         /// </summary>
-        public abstract int GetAttributes();
+        public abstract byte GetAttributes();
         
         /// <summary>
         /// Indicates whether this is a folder - in which case there will no file length.
@@ -182,5 +182,10 @@ namespace XBoxISO
         /// Gets the name of the file.
         /// </summary>
         public abstract string GetFileName();
+
+        /// <summary>
+        /// Gets the source this file was read from.
+        /// </summary>
+        public abstract FileSystemSource GetFileSystemSource();
     }
 }

@@ -28,13 +28,6 @@ namespace Tests
             File.Delete(imagePath);
         }
 
-        static byte[] Bytes(int length, int seed)
-        {
-            byte[] data = new byte[length];
-            new Random(seed).NextBytes(data);
-            return data;
-        }
-
         /// <summary>
         /// Writes the bytes into the image at the sector and returns an entry reading them back.
         /// </summary>
@@ -45,36 +38,23 @@ namespace Tests
             return new FileSystemEntry(new XFSInputFile(name, sector, data.Length, reader, FileSystemOffset));
         }
 
-        static byte[] ReadAll(Stream s, int length)
-        {
-            byte[] result = new byte[length];
-            int done = 0;
-            while (done < length)
-            {
-                int read = s.Read(result, done, length - done);
-                if (read == 0) break;
-                done += read;
-            }
-            return result;
-        }
-
         [Fact]
         public void AFileIsReadOutOfTheImage()
         {
-            Put("before.bin", 1, Bytes(3000, 1));
-            byte[] data = Bytes(5000, 2);
+            Put("before.bin", 1, TestData.Bytes(3000, 1));
+            byte[] data = TestData.Bytes(5000, 2);
             FileSystemEntry entry = Put("file.bin", 3, data);
-            Put("after.bin", 6, Bytes(2048, 3));
+            Put("after.bin", 6, TestData.Bytes(2048, 3));
 
             Stream s = entry.GetStream();
             Assert.Equal(5000, s.Length);
-            Assert.Equal(data, ReadAll(s, 6000).Take(5000).ToArray());
+            Assert.Equal(data, TestData.ReadAll(s, 5000));
             Assert.Equal(0, s.Read(new byte[10], 0, 10));
 
             s.Seek(0, SeekOrigin.Begin);
-            Assert.Equal(data.Take(100).ToArray(), ReadAll(s, 100));
+            Assert.Equal(data.Take(100).ToArray(), TestData.ReadAll(s, 100));
             Assert.Equal(4900, s.Seek(100, SeekOrigin.End));
-            Assert.Equal(data.Skip(4900).ToArray(), ReadAll(s, 100));
+            Assert.Equal(data.Skip(4900).ToArray(), TestData.ReadAll(s, 100));
         }
 
         static void AssertOneLinkedToTheOther(FileSystemEntry a, FileSystemEntry b)
@@ -86,8 +66,8 @@ namespace Tests
         [Fact]
         public void IdenticalFilesAreCrossLinked()
         {
-            byte[] pair = Bytes(5000, 4);
-            byte[] trio = Bytes(3000, 5);
+            byte[] pair = TestData.Bytes(5000, 4);
+            byte[] trio = TestData.Bytes(3000, 5);
             FileSystemEntry root = new FileSystemEntry(new FSFolder("RootDir"));
             FileSystemEntry sub = new FileSystemEntry(new FSFolder("sub"));
             root.Files.Add(sub);
@@ -95,10 +75,10 @@ namespace Tests
             FileSystemEntry pairB = Put("pairB", 3, pair);
             FileSystemEntry trioA = Put("trioA", 6, trio);
             FileSystemEntry trioB = Put("trioB", 8, trio);
-            FileSystemEntry trioOther = Put("trioOther", 10, Bytes(3000, 6));
-            FileSystemEntry single = Put("single", 12, Bytes(100, 7));
-            FileSystemEntry pairOther = Put("pairOtherA", 13, Bytes(7000, 8));
-            FileSystemEntry pairOther2 = Put("pairOtherB", 17, Bytes(7000, 9));
+            FileSystemEntry trioOther = Put("trioOther", 10, TestData.Bytes(3000, 6));
+            FileSystemEntry single = Put("single", 12, TestData.Bytes(100, 7));
+            FileSystemEntry pairOther = Put("pairOtherA", 13, TestData.Bytes(7000, 8));
+            FileSystemEntry pairOther2 = Put("pairOtherB", 17, TestData.Bytes(7000, 9));
             root.Files.Add(pairA);
             sub.Files.Add(pairB);
             root.Files.Add(trioA);

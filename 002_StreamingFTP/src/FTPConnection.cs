@@ -256,7 +256,8 @@ namespace StreamingFTP
 			HasFolderCache = false;
 			if (ret != 250)
 				return false;
-			CurrentFolder = FolderName;
+			if (FolderName.Replace('/', ' ') != FolderName)
+				CurrentFolder = FolderName;
 			return true;
 		}
 
@@ -277,6 +278,8 @@ namespace StreamingFTP
 			CurrentFolder = "";
 			for (int i = 1; i < splitcurrent.Length - 1; i++)
 				CurrentFolder = CurrentFolder + "/" + splitcurrent[i];
+			if (CurrentFolder == "")
+				CurrentFolder = "/";
 			HasFolderCache = false;
 			switch (ret) {
 			case 200:

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using StreamingFTP;
 
 namespace Tests
 {
@@ -38,7 +39,6 @@ namespace Tests
                 RedirectStandardOutput = true,
                 WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
             });
-            process.ErrorDataReceived += delegate { };
             process.BeginErrorReadLine();
             process.BeginOutputReadLine();
             for (int i = 0; i < 100; i++)
@@ -72,6 +72,17 @@ namespace Tests
             string path = Path.Combine(Folder, name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllBytes(path, TestData.Bytes(length, seed));
+        }
+
+        public FTPConnection Connect()
+        {
+            FTPConnection ftp = new FTPConnection();
+            ftp.SetServerIP("127.0.0.1", Port);
+            ftp.SetUsername(User);
+            ftp.SetPassword(Password);
+            ftp.UsePassiveMode = true;
+            ftp.Connect();
+            return ftp;
         }
 
         public byte[] Read(string name)

@@ -17,17 +17,6 @@ namespace Tests
             this.server = server;
         }
 
-        FTPConnection Connect()
-        {
-            FTPConnection ftp = new FTPConnection();
-            ftp.SetServerIP("127.0.0.1", server.Port);
-            ftp.SetUsername(FtpServer.User);
-            ftp.SetPassword(FtpServer.Password);
-            ftp.UsePassiveMode = true;
-            ftp.Connect();
-            return ftp;
-        }
-
         [Fact]
         public void BrowseTheServer()
         {
@@ -73,14 +62,14 @@ namespace Tests
             FileSystemEntry inner = root.Files.GetFileByName("games").Files.GetFileByName("inner.txt");
             Assert.Equal(server.Read("games/games/inner.txt"), TestData.ReadAll(inner.GetStream(), 500));
 
-            FTPConnection ftp = Connect();
+            FTPConnection ftp = server.Connect();
             Assert.Equal(server.Read("media/intro.bik"), TestData.ReadAll(ftp.GetFile("intro.bik", "/media"), 5000));
         }
 
         [Fact]
         public void UploadFiles()
         {
-            FTPConnection ftp = Connect();
+            FTPConnection ftp = server.Connect();
             ftp.MakeFolder("/up/sub");
             byte[] data = TestData.Bytes(100000, 6);
             Stream s = ftp.WriteFile("new.bin", "/up/sub/", data.Length);
@@ -146,12 +135,7 @@ namespace Tests
                 queue.Select(f => f.IsFolder ? f.Path : null).ToArray());
             Assert.Equal(new long[] { 0, 1000, 0, 0, 70000 }, queue.Select(f => f.Size).ToArray());
 
-            FTPConnection ftp = new FTPConnection();
-            ftp.SetServerIP("127.0.0.1", server.Port);
-            ftp.SetUsername(FtpServer.User);
-            ftp.SetPassword(FtpServer.Password);
-            ftp.UsePassiveMode = true;
-            ftp.Connect();
+            FTPConnection ftp = server.Connect();
             Assert.True(ftp.CheckBoostModeUpload());
             ftp.StartBoostMode(queue.ToArray());
             byte[] dataA = TestData.Bytes(1000, 7);

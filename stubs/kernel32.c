@@ -1,7 +1,8 @@
 /*
  * Stand-in for the three kernel32 calls SCSIDevice makes (CreateFile, DeviceIoControl,
  * CloseHandle), emulating one DVD drive, so SCSIDevice runs where there is no Windows and no
- * drive. Mono loads it for "kernel32.dll" as libkernel32.so from beside the assemblies.
+ * drive. Built as libkernel32.so beside the assemblies; DVDStuff.dll.config maps "kernel32.dll"
+ * to it for Mono.
  *
  * Settings (environment variables, read when a drive is opened):
  *   DVD_STANDIN_DRIVE  the drive letter it answers to; any other letter fails like a missing drive
@@ -228,6 +229,8 @@ int DeviceIoControl(void *handle, uint32_t code, void *in, uint32_t in_size, voi
         errno = 6; /* ERROR_INVALID_HANDLE */
         return 0;
     }
+    /* SCSIDevice names an 80-byte block; on 64-bit the marshalled block is 88 bytes, which it
+       writes and reads back whole, so the whole structure is answered. */
     if (code == IOCTL_SCSI_PASS_THROUGH_DIRECT && in && in_size >= 80) {
         execute((PassThrough *)in);
         if (out && out != in)

@@ -94,14 +94,16 @@ namespace Tests
         public void DualLayerLayoutSplitsVideoFromGameDataAtTheLayerBreak()
         {
             FileSystemEntry root = Tree();
+            FileSystemEntry outro = File("outro.sfd", 3000000);
+            root.Files.GetFileByName("media").Files.Add(outro);
             ISOPartitionDetails isop = new ISOPartitionDetails { LayerBreak = 1913760, GamePartitionSize = 3820880 };
             Assert.True(new FSManipulator().OptimiseDVD9(root, false, true, false, isop));
             AssertPlacedWithoutOverlap(root, 264);
             FileSystemEntry intro = root.Files.GetFileByName("media").Files.GetFileByName("intro.bik");
-            Assert.Equal(1913760, intro.StartSector);
+            Assert.Equal(1913760, Math.Min(intro.StartSector, outro.StartSector));
             FileSystemEntry xbe = root.Files.GetFileByName("default.xbe");
             Assert.True(xbe.StartSector + xbe.SizeInSectors <= 1913760);
-            Assert.Equal(1913760, root.GetFileList().Where(e => e != intro).Max(e => e.StartSector + e.SizeInSectors));
+            Assert.Equal(1913760, root.GetFileList().Where(e => e != intro && e != outro).Max(e => e.StartSector + e.SizeInSectors));
         }
 
         [Fact]

@@ -483,9 +483,9 @@ namespace XBoxISO
                         Special.Add(fs);
                         break;
                     }
-                    Normal.Add(fs);
-                    break;
                 }
+                if (!Special.Contains(fs))
+                    Normal.Add(fs);
             }
 
             Normal.Sort(new FSOutSectorComparer());

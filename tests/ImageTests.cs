@@ -55,6 +55,15 @@ namespace Tests
             Assert.Equal(data.Take(100).ToArray(), TestData.ReadAll(s, 100));
             Assert.Equal(4900, s.Seek(100, SeekOrigin.End));
             Assert.Equal(data.Skip(4900).ToArray(), TestData.ReadAll(s, 100));
+
+            // Reads that start inside a sector and run into the next one.
+            foreach (int[] read in new[] { new[] { 3000, 2000 }, new[] { 1000, 2048 } })
+            {
+                byte[] buffer = new byte[read[1]];
+                s.Position = read[0];
+                Assert.Equal(read[1], s.Read(buffer, 0, read[1]));
+                Assert.Equal(data.Skip(read[0]).Take(read[1]).ToArray(), buffer);
+            }
         }
 
         static void AssertOneLinkedToTheOther(FileSystemEntry a, FileSystemEntry b)

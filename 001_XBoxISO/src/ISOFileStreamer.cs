@@ -135,15 +135,15 @@ namespace XBoxISO
             //Also should not read past the end of the file, so position
             //needs to be offset by the start offset.
 
-            //First round up to the next sector
-            int ToRead = count;
-            if (count % 2048 != 0)
-            {
-                ToRead += 2048 - (count % 2048);
-            }
-
             //Now relocate the start point to an even sector
             int buffoffset = (int)(position % 2048);
+
+            //First round up to the next sector, counting the bytes before position
+            int ToRead = count + buffoffset;
+            if (ToRead % 2048 != 0)
+            {
+                ToRead += 2048 - (ToRead % 2048);
+            }
 
             //We cannot be in the right position just yet - because a file
             //might have a length tha takes it into another sector.
@@ -160,10 +160,10 @@ namespace XBoxISO
 
             //If the resulting read takes us over the end of the file ajust the 
             //Read length to be aligned as well. 
-            if (position + ToRead > RealLength)
+            if (position - buffoffset + ToRead > RealLength)
             {
                 // Keeps the read inside the sector-rounded end of the file.
-                ToRead = (int)(RealLength - position);
+                ToRead = (int)(RealLength - position + buffoffset);
             }
 
             byte[] tmpbuffer = new byte[ToRead];

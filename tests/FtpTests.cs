@@ -116,6 +116,12 @@ namespace Tests
             Assert.Equal(server.Read("games/game.bin"), TestData.ReadAll(files[0].GetStream(), 70000));
             Assert.Equal(server.Read("games/games/inner.txt"), TestData.ReadAll(files[1].GetStream(), 500));
             Assert.Equal(server.Read("media/intro.bik"), TestData.ReadAll(files[3].GetStream(), 5000));
+
+            // A second queue starts at its own first file; after its last file, plain downloads again.
+            source.BoostModeQueueFTP(new[] { files[1], files[3] });
+            Assert.Equal(server.Read("games/games/inner.txt"), TestData.ReadAll(files[1].GetStream(), 500));
+            Assert.Equal(server.Read("media/intro.bik"), TestData.ReadAll(files[3].GetStream(), 5000));
+            Assert.Equal(server.Read("games/game.bin"), TestData.ReadAll(files[0].GetStream(), 70000));
         }
 
         [Fact]
@@ -145,6 +151,8 @@ namespace Tests
             Assert.Equal(dataA, server.Read("boostup/a.bin"));
             Assert.Equal(dataB, server.Read("boostup/media/b.bin"));
             Assert.Empty(server.Read("boostup/media/empty.bin"));
+            ftp.WriteFile("plain.bin", "/boostup/", 1000).Write(dataA, 0, 1000);
+            Assert.Equal(dataA, server.Read("boostup/plain.bin"));
         }
     }
 }

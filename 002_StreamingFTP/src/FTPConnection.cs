@@ -127,6 +127,7 @@ namespace StreamingFTP
 			BoostModeFiles = Files;
 			BoostPrepared = true;
 			BoostModeStreaming = false;
+			BoostModeCount = 0;
 		}
 
 		BoostModeStreamer BoostStreamer;
@@ -551,6 +552,7 @@ namespace StreamingFTP
 					throw new SystemException("Boost mode got out of sync somehow");
 				if (BoostModeCount == BoostModeFiles.Length - 1) {
 					BoostStreamer.GetLastFile(InFile);
+					BoostModeStreaming = false;
 				} else {
 					BoostStreamer.GetnewFile(InFile);
 				}
@@ -589,6 +591,7 @@ namespace StreamingFTP
 					throw new SystemException("Boost mode got out of sync somehow");
 				if (BoostModeCount == BoostModeFiles.Length - 1) {
 					BoostStreamer.GetLastFile(InFile);
+					BoostModeStreaming = false;
 				} else {
 					BoostStreamer.GetnewFile(InFile);
 				}

@@ -67,6 +67,28 @@ namespace Tests
         }
 
         [Fact]
+        public void SingleLayerLayoutPacksAroundUnmoveableEntries()
+        {
+            // Each run: a's and b's ordering sectors, pad, last sector, and where b goes. Packing
+            // from the start, the bucket fallback once b packed before a leaves a no room, and
+            // stacking down from 20 sectors under the last sector.
+            foreach (int[] run in new[] { new[] { 1, 2, 0, 300, 280 }, new[] { 2, 1, 0, 300, 280 }, new[] { 1, 2, 20, 322, 282 } })
+            {
+                FileSystemEntry a = File("a", 5 * 2048), b = File("b", 20 * 2048);
+                FileSystemEntry fixedA = File("fixedA", 10 * 2048), fixedB = File("fixedB", 5 * 2048);
+                FileSystemEntry root = Folder("RootDir", a, b, fixedA, fixedB);
+                a.StartSector = run[0];
+                b.StartSector = run[1];
+                fixedA.StartSector = 270;
+                fixedB.StartSector = 310;
+                fixedA.CopyMethod = fixedB.CopyMethod = OutputMethod.UnMoveable;
+                ISOPartitionDetails isop = new ISOPartitionDetails { VideoPartitionSize = DVD5Sectors - run[3] };
+                Assert.True(new FSManipulator().OptimiseDVD5(root, true, false, false, false, run[2] > 0, run[2], false, isop));
+                Assert.Equal(new[] { 264, 265, run[4], 270, 310 }, new[] { root, a, b, fixedA, fixedB }.Select(e => e.StartSector).ToArray());
+            }
+        }
+
+        [Fact]
         public void SingleLayerTestOnlyChangesNoSector()
         {
             FileSystemEntry root = Tree();
@@ -104,6 +126,25 @@ namespace Tests
             FileSystemEntry xbe = root.Files.GetFileByName("default.xbe");
             Assert.True(xbe.StartSector + xbe.SizeInSectors <= 1913760);
             Assert.Equal(1913760, root.GetFileList().Where(e => e != intro && e != outro).Max(e => e.StartSector + e.SizeInSectors));
+        }
+
+        [Fact]
+        public void DualLayerLayoutMovesEntriesAcrossTheLayerBreakWhenOneSideIsFull()
+        {
+            // Two 30-sector videos in the 50 sectors above the break: the lower one goes below it.
+            FileSystemEntry v1 = File("v1.bik", 30 * 2048), v2 = File("v2.bik", 30 * 2048);
+            FileSystemEntry root = Folder("RootDir", File("default.xbe", 10 * 2048), Folder("media", v1, v2));
+            Assert.True(new FSManipulator().OptimiseDVD9(root, false, true, false, new ISOPartitionDetails { LayerBreak = 400, GamePartitionSize = 450 }));
+            AssertPlacedWithoutOverlap(root, 264);
+            Assert.Equal(new[] { 370, 400 }, new[] { v1.StartSector, v2.StartSector });
+
+            // 150 sectors of game data in the 136 below the break: the top entries go above it.
+            root = Folder("RootDir", File("default.xbe", 150 * 2048), Folder("media", File("v1.bik", 30 * 2048)));
+            Assert.True(new FSManipulator().OptimiseDVD9(root, false, true, false, new ISOPartitionDetails { LayerBreak = 400, GamePartitionSize = 1000 }));
+            AssertPlacedWithoutOverlap(root, 264);
+            Assert.True(root.GetFileList().Max(e => e.StartSector + e.SizeInSectors) <= 1000);
+
+            Assert.False(new FSManipulator().OptimiseDVD9(Tree(), false, true, false, new ISOPartitionDetails { LayerBreak = 400, GamePartitionSize = 450 }));
         }
 
         [Fact]

@@ -235,9 +235,10 @@ namespace XBoxISO
                             return false;
                         }
 
-                        // An entry ending exactly on LastSector is not placed; LastSector then
-                        // moves to the end of the next fixed block and the test repeats.
-                        if (FSStartSector + size < LastSector)
+                        // An entry is placed when it ends at or before the next fixed block's
+                        // start, or anywhere once no fixed blocks are left; otherwise packing
+                        // resumes after that block's end and the test repeats.
+                        if (position == fsspecial.Count || FSStartSector + size <= fsspecial[position].StartSector)
                         {
                             if (!TestMode)
                             {
@@ -248,7 +249,7 @@ namespace XBoxISO
                         }
                         else
                         {
-                            LastSector = fsspecial[position].StartSector + fsspecial[position].SizeInSectors;
+                            FSStartSector = Math.Max(FSStartSector, endsector);
                             position++;
                         }
                     }
@@ -282,9 +283,8 @@ namespace XBoxISO
             int position = 0;
             foreach (FileSystemEntry fsentry in fselist)
             {
-                // Only Special entries are skipped here; UnMoveable ones are still given new
-                // sectors.
-                if (fsentry.CopyMethod != OutputMethod.Special)
+                // Special and UnMoveable entries are the fixed blocks and keep their sectors.
+                if (fsentry.CopyMethod != OutputMethod.Special && fsentry.CopyMethod != OutputMethod.UnMoveable)
                 {
                     int size;
 
@@ -319,10 +319,10 @@ namespace XBoxISO
                             return false;
                         }
 
-                        // The entry must start above the current fixed block's end; with no blocks
-                        // left the limit is FSStartSector. With LastSector 1000, size 10 and a
-                        // block ending at 900, the entry goes to 990.
-                        if (LastSector - size > endsector)
+                        // The entry must start at or above the current fixed block's end; with no
+                        // blocks left the limit is FSStartSector. With LastSector 1000, size 10
+                        // and a block ending at 900, the entry goes to 990.
+                        if (LastSector - size >= endsector)
                         {
                             if (!TestMode)
                             {
@@ -334,7 +334,7 @@ namespace XBoxISO
                         }
                         else
                         {
-                            LastSector = fsspecial[position].StartSector;
+                            LastSector = Math.Min(LastSector, fsspecial[position].StartSector);
                             position++;
                         }
                     }
@@ -406,8 +406,8 @@ namespace XBoxISO
 
         /// <summary>
         /// Splits StartSector to LastSector into buckets around the Special and UnMoveable entries.
-        /// Each entry, in size-comparer order, goes into the first bucket big enough, which shrinks
-        /// from the front. Returns false when an entry fits nowhere; TestMode only checks.
+        /// Each movable entry, in size-comparer order, goes into the first bucket big enough, which
+        /// shrinks from the front. Returns false when an entry fits nowhere; TestMode only checks.
         /// </summary>
         private bool ShrinkInBuckets(List<FileSystemEntry> fselist,int StartSector,int LastSector,bool TestMode)
         {
@@ -439,6 +439,10 @@ namespace XBoxISO
             fselist.Sort(new FSSizeSectorComparer());
             foreach (FileSystemEntry fsentry in fselist)
             {
+                if (fsentry.CopyMethod == OutputMethod.Special || fsentry.CopyMethod == OutputMethod.UnMoveable)
+                {
+                    continue;
+                }
                 bool Done = false;
                 for (int i = 0; i < fshole.Count; i++)
                 {
@@ -506,14 +510,14 @@ namespace XBoxISO
                             {
                                 return false;
                             }
-                            // After ShrinkToEnd, Normal is in descending order, so Normal[0] is
-                            // the entry nearest the layer break. It is parked at EndSector and
-                            // moved to Special until Special fits.
-                            Normal[0].StartSector = EndSector;
-                            Special.Add(Normal[0]);
-                            Normal.RemoveAt(0);
+                            // Special[0] is the lowest entry from the last sort, the one nearest
+                            // the layer break. Parked at EndSector it sorts to the top of Normal,
+                            // and it moves to Normal until Special fits.
+                            Special[0].StartSector = EndSector;
+                            Normal.Add(Special[0]);
+                            Special.RemoveAt(0);
                         } while (!ShrinkToStart(Special, EndSector, LayerBreak, false));
-                        return true;
+                        return ShrinkToEnd(Normal, (int)(LayerBreak), StartSector, false);
                     }
                 }
                 else
@@ -526,13 +530,14 @@ namespace XBoxISO
                             {
                                 return false;
                             }
-                            // Special[0] is the lowest entry from the last sort; it moves to
-                            // Normal until Normal fits.
-                            Special[0].StartSector = EndSector;
-                            Normal.Add(Special[0]);
-                            Special.RemoveAt(0);
+                            // After ShrinkToEnd, Normal is in descending order, so Normal[0] is
+                            // the entry nearest the layer break. It is parked at EndSector and
+                            // moved to Special until Normal fits.
+                            Normal[0].StartSector = EndSector;
+                            Special.Add(Normal[0]);
+                            Normal.RemoveAt(0);
                         } while (!ShrinkToEnd(Normal, (int)(LayerBreak), StartSector, false));
-                        return true;
+                        return ShrinkToStart(Special, EndSector, LayerBreak, false);
                     }
                     else
                     {
@@ -631,7 +636,7 @@ namespace XBoxISO
         /// <summary>
         /// With OptimiseFileOrder off, only unplaced entries are fitted into existing gaps, and
         /// failure throws. Otherwise the tree is packed by folder from sector 0, then split around
-        /// the layer break. Returns true unless that exception is thrown.
+        /// the layer break, returning false when that layout does not fit.
         /// </summary>
         public bool OptimiseDVD9(FileSystemEntry RootFolder, bool Is360Iso, bool OptimiseFileOrder, bool FoldersFirst, ISOPartitionDetails isop)
         {
@@ -672,7 +677,7 @@ namespace XBoxISO
                 EndBefore = (int)(isop.GamePartitionSize);
 
                 //允许直接修改sector
-                OptimiseDVD9fileOrder(fslist, IntermediateStartSector, StartAfter, EndBefore);
+                return OptimiseDVD9fileOrder(fslist, IntermediateStartSector, StartAfter, EndBefore);
             }
             return true;
         }

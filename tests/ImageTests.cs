@@ -53,7 +53,7 @@ namespace Tests
 
             s.Seek(0, SeekOrigin.Begin);
             Assert.Equal(data.Take(100).ToArray(), TestData.ReadAll(s, 100));
-            Assert.Equal(4900, s.Seek(100, SeekOrigin.End));
+            Assert.Equal(4900, s.Seek(-100, SeekOrigin.End));
             Assert.Equal(data.Skip(4900).ToArray(), TestData.ReadAll(s, 100));
 
             // Reads that start inside a sector and run into the next one.

@@ -199,10 +199,10 @@ namespace XBoxISO
                     position = offset;
                     break;
                 case SeekOrigin.End:
-                    // A positive offset moves back from the end. Offset 100 on a 5000-byte file
-                    // gives position 4900.
-                    instream.BaseStream.Seek(startOffset + length - offset, SeekOrigin.Begin);
-                    position = length - offset;
+                    // The offset is added to the length, so a negative one moves back from the
+                    // end. Offset -100 on a 5000-byte file gives position 4900.
+                    instream.BaseStream.Seek(startOffset + length + offset, SeekOrigin.Begin);
+                    position = length + offset;
                     break;
                 default:
                     instream.BaseStream.Seek(startOffset + position + offset, SeekOrigin.Begin);

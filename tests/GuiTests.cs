@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Example;
 using XBoxISO;
@@ -48,7 +49,7 @@ namespace Tests
         string AnswerDialog(string path, Action open)
         {
             string message = null;
-            Timer timer = new Timer();
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
             timer.Interval = 200;
             timer.Tick += delegate
             {
@@ -130,6 +131,28 @@ namespace Tests
         }
 
         [Fact]
+        public void NoContextMenuWhenTheHostTurnsItOff()
+        {
+            form.ListBox.ShowContextMenu = false;
+            Select("games");
+            bool shown = false;
+            ManualResetEvent returned = new ManualResetEvent(false);
+            // A menu holds the right-click until it closes: one still open after two seconds is
+            // noted and closed.
+            new Thread(() =>
+            {
+                if (!returned.WaitOne(2000))
+                {
+                    list.BeginInvoke((MethodInvoker)delegate { shown = true; Application.Exit(); });
+                }
+            }).Start();
+            typeof(ListView).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(list, new object[] { new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0) });
+            returned.Set();
+            Assert.False(shown);
+        }
+
+        [Fact]
         public void ReplaceOnlyWithAFileOfTheSameLength()
         {
             ReplaceFileArgs raised = null;
@@ -141,7 +164,11 @@ namespace Tests
             Assert.Equal("File must be the same length to be replaced", message);
 
             server.Write("right.bin", 3000, 10);
-            AnswerDialog(Path.Combine(server.Folder, "right.bin"), () => form.ListBox.replaceFiles(null, EventArgs.Empty));
+            // Another program has the file open for reading only.
+            using (new FileStream(Path.Combine(server.Folder, "right.bin"), FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                AnswerDialog(Path.Combine(server.Folder, "right.bin"), () => form.ListBox.replaceFiles(null, EventArgs.Empty));
+            }
             Assert.Same(xbe, raised.fse);
             Assert.Equal(Path.Combine(server.Folder, "right.bin"), raised.filename);
         }

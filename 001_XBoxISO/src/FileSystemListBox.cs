@@ -255,8 +255,9 @@ namespace XBoxISO
 
         private void fileList_MouseClick(object sender, MouseEventArgs e)
         {
-            // Right-click menus are suppressed until Init has run and while isBusy is set.
-            if (this.initialised && !this.isBusy)
+            // Right-click menus are suppressed until Init has run, while isBusy is set and when
+            // ShowContextMenu is off.
+            if (this.initialised && !this.isBusy && this.cmenu)
             {
                 if (e.Button == MouseButtons.Right)
                 {
@@ -649,7 +650,7 @@ namespace XBoxISO
                     OpenFileDialog dialog = new OpenFileDialog();
                     if (dialog.ShowDialog() == DialogResult.OK)
                     {
-                        FileStream stream = new FileStream(dialog.FileName, FileMode.Open);
+                        FileStream stream = new FileStream(dialog.FileName, FileMode.Open, FileAccess.Read);
                         if (stream.Length != tag.LogicalFileSize)
                         {
                             stream.Close();

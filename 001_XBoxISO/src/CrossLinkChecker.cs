@@ -84,6 +84,7 @@ namespace XBoxISO
                             // The hash must be finished before md5.Hash can be read.
                             md5.TransformFinalBlock(Buffer, 0, 0);
                             byte[] HashResult = md5.Hash;
+                            md5.Clear();
                             // The hyphen-separated hex form of the hash is used as the dictionary
                             // key.
                             string StringHash = BitConverter.ToString(HashResult);
@@ -104,6 +105,8 @@ namespace XBoxISO
                 else if(fientry.Count == 2 && fientry[0].GetInfile().GetFileName() == fientry[1].GetInfile().GetFileName())
                 {
                     fientry[0].SetLinkedTo(fientry[1]);
+                    // Neither file is read, but both were counted in the total.
+                    cs.TotalBytesWritten += 2 * fientry[0].LogicalFileSize;
                 }
                 else if(fientry.Count == 2)
                 {
@@ -121,8 +124,11 @@ namespace XBoxISO
                     {
                         bytesread = tmpstrm1.Read(strmbuff1, 0, 65536);
                         // The second stream is asked for exactly as many bytes as the first one
-                        // returned.
-                        tmpstrm2.Read(strmbuff2, 0, bytesread);
+                        // returned; if it gives fewer, the files are not taken as identical.
+                        if (tmpstrm2.Read(strmbuff2, 0, bytesread) != bytesread)
+                        {
+                            Identical = false;
+                        }
                         for (int i = 0; i < bytesread; i++)
                         {
                             if (strmbuff1[i] != strmbuff2[i])
@@ -135,7 +141,8 @@ namespace XBoxISO
                         {
                             break; //No point in carrying on.
                         }
-                        cs.TotalBytesWritten += bytesread;
+                        // Both files were read, and both count towards the total.
+                        cs.TotalBytesWritten += 2 * bytesread;
                         cs.BytesThisFile += bytesread;
                         bw.ReportProgress(0, cs);
 
@@ -148,10 +155,10 @@ namespace XBoxISO
                     }
                     else
                     {
-                        // The remaining bytes are still added, so the total advances by the full
-                        // file size. With a 200000-byte file that stops after 131072 bytes, 68928
-                        // is added.
-                        cs.TotalBytesWritten += (cs.SizeThisFile - cs.BytesThisFile);
+                        // The remaining bytes of both files are still added, so the total advances
+                        // by both file sizes. With 200000-byte files that stop after 131072 bytes,
+                        // 2 x 68928 is added.
+                        cs.TotalBytesWritten += 2 * (cs.SizeThisFile - cs.BytesThisFile);
                     }
                     tmpstrm1.Close();
                     tmpstrm2.Close();

@@ -112,7 +112,7 @@ namespace XBoxISO
         public int Compare(FileSystemEntry x, FileSystemEntry y)
         {
             // Sorts ascending by LogicalFileSize.
-            return (int)(x.LogicalFileSize - y.LogicalFileSize);
+            return x.LogicalFileSize.CompareTo(y.LogicalFileSize);
         }
         #endregion
     }

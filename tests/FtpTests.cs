@@ -37,6 +37,8 @@ namespace Tests
             Assert.Equal(new[] { "games", "media" }, source.GetFolderList().OrderBy(n => n).ToArray());
             source.ChangeFolder("games");
             Assert.Equal("/games", source.GetCurrentFolder());
+            Assert.Throws<SystemException>(() => source.ChangeFolder("nothere"));
+            Assert.Equal("/games", source.GetCurrentFolder());
             Assert.Equal(new[] { "game.bin" }, source.GetFileList());
             source.ChangeFolder("games");
             Assert.Equal("/games/games", source.GetCurrentFolder());
@@ -63,7 +65,19 @@ namespace Tests
             Assert.Equal(server.Read("games/games/inner.txt"), TestData.ReadAll(inner.GetStream(), 500));
 
             FTPConnection ftp = server.Connect();
-            Assert.Equal(server.Read("media/intro.bik"), TestData.ReadAll(ftp.GetFile("intro.bik", "/media"), 5000));
+            // As a copy loop reads: into part of a buffer, then on past the end.
+            Stream s = ftp.GetFile("intro.bik", "/media");
+            byte[] part = new byte[3000];
+            Assert.Equal(1000, s.Read(part, 500, 1000));
+            MemoryStream rest = new MemoryStream();
+            s.CopyTo(rest);
+            byte[] intro = server.Read("media/intro.bik");
+            Assert.Equal(intro.Take(1000).ToArray(), part.Skip(500).Take(1000).ToArray());
+            Assert.Equal(intro.Skip(1000).ToArray(), rest.ToArray());
+
+            FTPFileSource active = new FTPFileSource("127.0.0.1", server.Port, FtpServer.User, FtpServer.Password, false);
+            FileSystemEntry xbe = active.GetFileSystemFromCurrentFolder().Files.GetFileByName("default.xbe");
+            Assert.Equal(server.Read("default.xbe"), TestData.ReadAll(xbe.GetStream(), 3000));
         }
 
         [Fact]
@@ -76,6 +90,8 @@ namespace Tests
             s.Write(data, 0, 60000);
             s.Write(data, 60000, 40000);
             Assert.Equal(data, server.Read("up/sub/new.bin"));
+            new MemoryStream(data).CopyTo(ftp.WriteFile("copied.bin", "/up", data.Length));
+            Assert.Equal(data, server.Read("up/copied.bin"));
         }
     }
 
@@ -117,10 +133,15 @@ namespace Tests
             Assert.Equal(server.Read("games/games/inner.txt"), TestData.ReadAll(files[1].GetStream(), 500));
             Assert.Equal(server.Read("media/intro.bik"), TestData.ReadAll(files[3].GetStream(), 5000));
 
-            // A second queue starts at its own first file; after its last file, plain downloads again.
+            // A second queue starts at its own first file, here read into part of a buffer, and its
+            // last file is copied on past its end; after that, plain downloads again.
             source.BoostModeQueueFTP(new[] { files[1], files[3] });
-            Assert.Equal(server.Read("games/games/inner.txt"), TestData.ReadAll(files[1].GetStream(), 500));
-            Assert.Equal(server.Read("media/intro.bik"), TestData.ReadAll(files[3].GetStream(), 5000));
+            byte[] inner = new byte[600];
+            Assert.Equal(500, files[1].GetStream().Read(inner, 100, 500));
+            Assert.Equal(server.Read("games/games/inner.txt"), inner.Skip(100).ToArray());
+            MemoryStream intro = new MemoryStream();
+            files[3].GetStream().CopyTo(intro);
+            Assert.Equal(server.Read("media/intro.bik"), intro.ToArray());
             Assert.Equal(server.Read("games/game.bin"), TestData.ReadAll(files[0].GetStream(), 70000));
         }
 

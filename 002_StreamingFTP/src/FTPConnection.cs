@@ -217,8 +217,7 @@ namespace StreamingFTP
 
 			IPEndPoint localIP = new IPEndPoint(IPAddress.Any, 0);
 			ret.Bind(localIP);
-			IPHostEntry ip = Dns.GetHostEntry(Dns.GetHostName());
-			IPAddress ipadd = ip.AddressList[0];
+			IPAddress ipadd = ((IPEndPoint) CommandSocket.LocalEndPoint).Address;
 			string Message1 = ipadd.ToString().Replace('.',',');
 			IPEndPoint clientIP = (IPEndPoint) ret.LocalEndPoint;
 			int Port1 = (clientIP.Port & 0xff00) >> 8;
@@ -248,7 +247,7 @@ namespace StreamingFTP
 			if (CurrentFolder == FolderName)
 				return true;
 			int ret = SendCommand("CWD " + FolderName);
-			if (FolderName.Replace('/', ' ') == FolderName && FolderName != "..") {
+			if (ret == 250 && FolderName.Replace('/', ' ') == FolderName && FolderName != "..") {
 				if (CurrentFolder == "/")
 					CurrentFolder += FolderName;
 				else
@@ -357,8 +356,8 @@ namespace StreamingFTP
 			try {
 				return doSendCommand(Command,out Reply);
 			} catch {
-				if (CommandSocket != null && CommandSocket.Connected)
-					CommandSocket.Disconnect(true);
+				if (CommandSocket != null)
+					CommandSocket.Close();
 				string CMDString = CurrentFolder;
 				Connect();
 				ChangeFolder(CMDString);
@@ -371,7 +370,7 @@ namespace StreamingFTP
 			try {
 				return doSendCommandGetSocket(Command);
 			} catch {
-				CommandSocket.Disconnect(true);
+				CommandSocket.Close();
 				string CMDString = CurrentFolder;
 				Connect();
 				ChangeFolder(CMDString);
@@ -529,6 +528,7 @@ namespace StreamingFTP
 			if (Ret == 226) {
 				no_more_response_needed = true;
 			} else if (Ret != 150 && Ret != 125 /*Open Data Connecion*/) {
+				socket.Close();
 				throw new SystemException(Reply);
 			}
 			FtpStreamer Streamer = new FtpStreamer(InFile, CommandSocket, socket, no_more_response_needed);
@@ -560,7 +560,7 @@ namespace StreamingFTP
 				return BoostStreamer;
 			}
 			SetBinaryMode();
-			string Command = "STOR " + Folder + FileName;
+			string Command = "STOR " + Folder.TrimEnd('/') + "/" + FileName;
 			Socket socket = SendCommandGetSocket(Command);
 			string Reply = ReadResponse();
 			int Ret = int.Parse(Reply.Substring(0, 3));
@@ -568,6 +568,7 @@ namespace StreamingFTP
 			if (Ret == 226) {
 				no_more_response_needed = true;
 			} else if (Ret != 150 && Ret != 125 /*Open Data Connecion*/) {
+				socket.Close();
 				throw new SystemException(Reply);
 			}
 			FtpStreamer Streamer = new FtpStreamer(InFile, CommandSocket, socket, no_more_response_needed);
@@ -607,6 +608,7 @@ namespace StreamingFTP
 			if (Ret == 226) {
 				no_more_response_needed = true;
 			} else if (Ret != 150 && Ret != 125 /*Open Data Connecion*/) {
+				socket.Close();
 				throw new SystemException(Reply);
 			}
 			FtpStreamer Streamer = new FtpStreamer(InFile, CommandSocket, socket, no_more_response_needed);
@@ -713,7 +715,7 @@ namespace StreamingFTP
 
 		public override bool CanWrite {
 			get {
-				return false;
+				return true;
 			}
 		}
 
@@ -740,16 +742,16 @@ namespace StreamingFTP
 		public override int Read(byte[] buffer, int offset, int count)
 		{
 			if (!IsActive)
-				throw new SystemException("Cant read an inactive ftp file");
-			int LenToRead = buffer.Length; 
-			if (CurrentPosition + buffer.Length > InFile.Size)
+				return 0;
+			int LenToRead = count; 
+			if (CurrentPosition + count > InFile.Size)
 				LenToRead = (int)(InFile.Size - CurrentPosition);
-			byte[] tmpbuffer = new byte[buffer.Length];
+			byte[] tmpbuffer = new byte[count];
 			int readcount = 0;
 			while (readcount != LenToRead) {
 				if (DataSocket.Available != 0) { 
 					int read = DataSocket.Receive(tmpbuffer, LenToRead - readcount, SocketFlags.None);
-					Array.Copy(tmpbuffer, 0, buffer, readcount, read);
+					Array.Copy(tmpbuffer, 0, buffer, offset + readcount, read);
 					readcount += read;
 					CurrentPosition += read;
 				} else
@@ -926,15 +928,15 @@ namespace StreamingFTP
 
 		public override int Read(byte[] buffer, int offset, int count)
 		{
-			int LenToRead = buffer.Length; 
-			if (CurrentPosition + buffer.Length > InFile.Size)
+			int LenToRead = count; 
+			if (CurrentPosition + count > InFile.Size)
 				LenToRead = (int)(InFile.Size - CurrentPosition);
-			byte[] tmpbuffer = new byte[buffer.Length];
+			byte[] tmpbuffer = new byte[count];
 			int readcount = 0;
 			while (readcount != LenToRead) {
 				if (DataSocket.Available != 0) { 
 					int read = DataSocket.Receive(tmpbuffer, LenToRead - readcount, SocketFlags.None);
-					Array.Copy(tmpbuffer, 0, buffer, readcount, read);
+					Array.Copy(tmpbuffer, 0, buffer, offset + readcount, read);
 					readcount += read;
 					CurrentPosition += read;
 				} else
@@ -946,6 +948,9 @@ namespace StreamingFTP
 					;
 				byte[] tmp = new byte[ControlSocket.Available];
 				ControlSocket.Receive(tmp, SocketFlags.None);
+				// The end of the session is read once; later reads at the end return 0.
+				LastFile = false;
+				DataSocket.Close();
 				string message = Encoding.Default.GetString(tmp);
 				Trace.WriteLine(message);
 				int ret = int.Parse(message.Substring(0, 3));
@@ -980,6 +985,7 @@ namespace StreamingFTP
 					;
 				byte[] tmp = new byte[ControlSocket.Available];
 				ControlSocket.Receive(tmp, SocketFlags.None);
+				DataSocket.Close();
 				string message = Encoding.Default.GetString(tmp);
 				Trace.WriteLine(message);
 				int ret = int.Parse(message.Substring(0, 3));

@@ -11,7 +11,8 @@
  * It answers SCSI pass-through (IOCTL_SCSI_PASS_THROUGH_DIRECT) for INQUIRY, READ CAPACITY,
  * READ DISC STRUCTURE, START STOP UNIT, PREVENT ALLOW MEDIUM REMOVAL, SET CD SPEED,
  * SET STREAMING, GET PERFORMANCE and MODE SELECT(10); anything else gives CHECK CONDITION with
- * sense data. IOCTL_SCSI_GET_INQUIRY_DATA returns the INQUIRY data.
+ * sense data. IOCTL_SCSI_GET_INQUIRY_DATA returns a SCSI_ADAPTER_BUS_INFO with one bus holding
+ * the drive as its one logical unit.
  *
  * Build: gcc -shared -fPIC -o libkernel32.so kernel32.c
  */
@@ -238,10 +239,21 @@ int DeviceIoControl(void *handle, uint32_t code, void *in, uint32_t in_size, voi
         *returned = (int32_t)(out_size < in_size ? out_size : in_size);
         return 1;
     }
-    if (code == IOCTL_SCSI_GET_INQUIRY_DATA && out && out_size >= 36) {
+    /* SCSI_ADAPTER_BUS_INFO: NumberOfBuses, then BusData[0] at 4 (NumberOfLogicalUnits,
+       InitiatorBusId, InquiryDataOffset at 8). The SCSI_INQUIRY_DATA at 12 has PathId, TargetId,
+       Lun, DeviceClaimed, InquiryDataLength, NextInquiryDataOffset (0: the last), then the
+       INQUIRY bytes at 24. */
+    if (code == IOCTL_SCSI_GET_INQUIRY_DATA && out && out_size >= 60) {
+        uint8_t *o = out;
         memset(out, 0, out_size);
-        inquiry(out);
-        *returned = 36;
+        o[0] = 1;
+        o[4] = 1;
+        o[5] = 7;
+        o[8] = 12;
+        o[15] = 1;
+        o[16] = 36;
+        inquiry(o + 24);
+        *returned = 60;
         return 1;
     }
     errno = 1; /* ERROR_INVALID_FUNCTION */

@@ -453,6 +453,7 @@ namespace DVDStuff
             bool Success = NativeMethods.DeviceIoControl(fileHandle, 0x0004100C, IntPtr.Zero, 0, ptrBuffer, 0x1000, ref junk, IntPtr.Zero);
             if (!Success)
             {
+                Marshal.FreeHGlobal(ptrBuffer);
                 throw new System.SystemException ("Error reading inquiry data");
             }
 
@@ -463,7 +464,11 @@ namespace DVDStuff
 
             Marshal.FreeHGlobal(ptrBuffer);
 
-            return new InquiryData(outdata);
+            // The output is a SCSI_ADAPTER_BUS_INFO: the first bus's InquiryDataOffset is at byte
+            // 8, and the INQUIRY bytes follow the 12-byte SCSI_INQUIRY_DATA header found there.
+            byte[] inquiry = new byte[36];
+            Array.Copy(outdata, BitConverter.ToInt32(outdata, 8) + 12, inquiry, 0, 36);
+            return new InquiryData(inquiry);
 
         }
 
@@ -506,7 +511,7 @@ namespace DVDStuff
                 sptd.DataBufferPtr = dbuf;
             }
 
-			IntPtr pOffset = Marshal.AllocHGlobal(80);
+			IntPtr pOffset = Marshal.AllocHGlobal(Marshal.SizeOf(sptd));
 			Marshal.StructureToPtr(sptd,pOffset,true);
 			int bytesRet = 0;
 			bool success = false;
@@ -524,6 +529,11 @@ namespace DVDStuff
 			if (!success)
 			{
 				int err = Marshal.GetLastWin32Error();
+				Marshal.FreeHGlobal(pOffset);
+				if (!CumulativeCommand)
+				{
+					Marshal.FreeHGlobal(dbuf);
+				}
                 throw new System.IO.IOException("Call to deviceIOControl failed: error " + err.ToString());
 			}
 			Marshal.PtrToStructure(pOffset,sptd);

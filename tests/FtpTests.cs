@@ -78,6 +78,9 @@ namespace Tests
             FTPFileSource active = new FTPFileSource("127.0.0.1", server.Port, FtpServer.User, FtpServer.Password, false);
             FileSystemEntry xbe = active.GetFileSystemFromCurrentFolder().Files.GetFileByName("default.xbe");
             Assert.Equal(server.Read("default.xbe"), TestData.ReadAll(xbe.GetStream(), 3000));
+            // Left to the finalizer, this session's end can fall on the next test's login, which
+            // pyftpdlib then leaves unanswered.
+            active.Close();
         }
 
         [Fact]

@@ -94,18 +94,18 @@ namespace XBoxISO
         protected override FileSystemEntry GetDefaultXBE()
         {
             FTPConnection.FTPFile[] fileList = this.ftp.GetFileList();
-            bool flag = false;
-            FTPConnection.FTPFile file2 = null;
-            foreach (FTPConnection.FTPFile file3 in fileList)
+            bool found = false;
+            FTPConnection.FTPFile defaultXbe = null;
+            foreach (FTPConnection.FTPFile file in fileList)
             {
-                if (file3.FileName == "default.xbe")
+                if (file.FileName == "default.xbe")
                 {
-                    flag = true;
-                    file2 = file3;
+                    found = true;
+                    defaultXbe = file;
                     break;
                 }
             }
-            return (flag ? new FileSystemEntry(new FTPInputFile(this, this.ftp, file2, this.GetCurrentFolder())) : null);
+            return (found ? new FileSystemEntry(new FTPInputFile(this, this.ftp, defaultXbe, this.GetCurrentFolder())) : null);
         }
 
         public override byte[] GetDMI()
@@ -117,11 +117,10 @@ namespace XBoxISO
         {
             FTPConnection.FTPFile[] fileList = this.ftp.GetFileList();
             List<string> list = new List<string>();
-            FTPConnection.FTPFile[] fileArray2 = fileList;
             int index = 0;
-            while (index < fileArray2.Length)
+            while (index < fileList.Length)
             {
-                FTPConnection.FTPFile file = fileArray2[index];
+                FTPConnection.FTPFile file = fileList[index];
                 if (!file.IsFolder)
                 {
                     list.Add(file.FileName);
@@ -158,11 +157,10 @@ namespace XBoxISO
         {
             FTPConnection.FTPFile[] fileList = this.ftp.GetFileList();
             List<string> list = new List<string>();
-            FTPConnection.FTPFile[] fileArray2 = fileList;
             int index = 0;
-            while (index < fileArray2.Length)
+            while (index < fileList.Length)
             {
-                FTPConnection.FTPFile file = fileArray2[index];
+                FTPConnection.FTPFile file = fileList[index];
                 if (file.IsFolder)
                 {
                     list.Add(file.FileName);
@@ -283,7 +281,7 @@ namespace XBoxISO
         {
             List<FTPConnection.FTPFile> list = new List<FTPConnection.FTPFile>();
             // Holds the path of the last folder marker added.
-            string str = "";
+            string lastPath = "";
             foreach (FileSystemEntry entry in Files)
             {
                 if (!entry.IsFolder)
@@ -296,13 +294,13 @@ namespace XBoxISO
                         item.IsFolder = false;
                         item.Size = infile.GetFileLength();
                         item.Path = infile.GetPath();
-                        if (item.Path != str)
+                        if (item.Path != lastPath)
                         {
-                            FTPConnection.FTPFile file2 = new FTPConnection.FTPFile();
-                            file2.Path = item.Path;
-                            file2.IsFolder = true;
-                            list.Add(file2);
-                            str = item.Path;
+                            FTPConnection.FTPFile folder = new FTPConnection.FTPFile();
+                            folder.Path = item.Path;
+                            folder.IsFolder = true;
+                            list.Add(folder);
+                            lastPath = item.Path;
                         }
                         // Zero-length files are dropped, but their folder marker has already been
                         // added.
@@ -333,28 +331,28 @@ namespace XBoxISO
                 if (entry.IsFolder)
                 {
                     FTPConnection.FTPFile item = new FTPConnection.FTPFile();
-                    string str = Path + "/" + entry.GetPathAsString(false);
+                    string folderPath = Path + "/" + entry.GetPathAsString(false);
                     // Only non-root folders append their own name. The root's path has trailing
                     // '/' trimmed so it does not end in a separator.
                     if (entry.ParentNode != null)
                     {
-                        str = str + entry.FileName;
+                        folderPath = folderPath + entry.FileName;
                     }
                     else
                     {
-                        str = str.TrimEnd(new char[] { '/' });
+                        folderPath = folderPath.TrimEnd(new char[] { '/' });
                     }
-                    item.Path = str;
+                    item.Path = folderPath;
                     item.IsFolder = true;
                     list.Add(item);
                 }
                 else
                 {
-                    FTPConnection.FTPFile file2 = new FTPConnection.FTPFile();
-                    file2.FileName = entry.FileName;
-                    file2.IsFolder = false;
-                    file2.Size = entry.LogicalFileSize;
-                    list.Add(file2);
+                    FTPConnection.FTPFile file = new FTPConnection.FTPFile();
+                    file.FileName = entry.FileName;
+                    file.IsFolder = false;
+                    file.Size = entry.LogicalFileSize;
+                    list.Add(file);
                 }
             }
             return list;

@@ -32,8 +32,8 @@ namespace XBoxISO
         private ImageList imageList1;
         private Label label2;
         private Button goButton;
-        private ExtractFiles f;
-        private ReplaceFile g;
+        private ExtractFiles extractFilesHandler;
+        private ReplaceFile replaceFileHandler;
 
         public event ExtractFiles extractfiles
         {
@@ -42,12 +42,12 @@ namespace XBoxISO
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                this.f = (ExtractFiles) Delegate.Combine(this.f, value);
+                this.extractFilesHandler = (ExtractFiles) Delegate.Combine(this.extractFilesHandler, value);
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                this.f = (ExtractFiles) Delegate.Remove(this.f, value);
+                this.extractFilesHandler = (ExtractFiles) Delegate.Remove(this.extractFilesHandler, value);
             }
         }
 
@@ -56,12 +56,12 @@ namespace XBoxISO
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                this.g = (ReplaceFile) Delegate.Combine(this.g, value);
+                this.replaceFileHandler = (ReplaceFile) Delegate.Combine(this.replaceFileHandler, value);
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                this.g = (ReplaceFile) Delegate.Remove(this.g, value);
+                this.replaceFileHandler = (ReplaceFile) Delegate.Remove(this.replaceFileHandler, value);
             }
         }
 
@@ -112,9 +112,9 @@ namespace XBoxISO
         {
             if (this.initialised)
             {
-                string[] strArray = this.pathBox.Text.Trim(new char[] { '\\' }).Split(new char[] { '\\' });
+                string[] names = this.pathBox.Text.Trim(new char[] { '\\' }).Split(new char[] { '\\' });
                 FileSystemEntry currentDir;
-                if ((strArray.Length == 0) || !(strArray[0] == this.RootDir.SourceFileName))
+                if ((names.Length == 0) || !(names[0] == this.RootDir.SourceFileName))
                 {
                     currentDir = this.CurrentDir;
                 }
@@ -122,11 +122,11 @@ namespace XBoxISO
                 {
                     currentDir = this.RootDir;
                 }
-                for (int index = 1; index < strArray.Length; index++)
+                for (int index = 1; index < names.Length; index++)
                 {
-                    if (currentDir.Files.FileExists(strArray[index]))
+                    if (currentDir.Files.FileExists(names[index]))
                     {
-                        currentDir = currentDir.Files.GetFileByName(strArray[index]);
+                        currentDir = currentDir.Files.GetFileByName(names[index]);
                     }
                     else
                     {
@@ -151,8 +151,8 @@ namespace XBoxISO
             this.initialised = false;
             this.CurrentDir = null;
             this.RootDir = null;
-            this.g = null;
-            this.f = null;
+            this.replaceFileHandler = null;
+            this.extractFilesHandler = null;
         }
 
         /// <summary>
@@ -170,9 +170,9 @@ namespace XBoxISO
                 e.FileName = tag.SourceFileName;
                 e.OpenOnCompleted = true;
                 e.OpenInNotepad = OpenInNotepad;
-                if (this.f != null)
+                if (this.extractFilesHandler != null)
                 {
-                    this.f(e);
+                    this.extractFilesHandler(e);
                 }
             }
             else
@@ -190,9 +190,8 @@ namespace XBoxISO
                 // multi-selections get a folder picker and keep their names.
                 if ((this.fileList.SelectedItems.Count == 1) && !tag.IsFolder)
                 {
-                    FileSystemEntry item = (FileSystemEntry) this.fileList.SelectedItems[0].Tag;
                     SaveFileDialog dialog = new SaveFileDialog();
-                    dialog.FileName = item.SourceFileName;
+                    dialog.FileName = tag.SourceFileName;
                     dialog.Filter = "All Files (*.*)|*.*";
                     dialog.CheckFileExists = false;
                     if (dialog.ShowDialog() != DialogResult.Cancel)
@@ -200,28 +199,28 @@ namespace XBoxISO
                         // SaveFileArgs takes the target folder and the file name separately.
                         string directoryName = Path.GetDirectoryName(dialog.FileName);
                         string fileName = Path.GetFileName(dialog.FileName);
-                        SaveFileArgs args2 = new SaveFileArgs(item, directoryName);
-                        args2.FileName = fileName;
-                        if (this.f != null)
+                        SaveFileArgs args = new SaveFileArgs(tag, directoryName);
+                        args.FileName = fileName;
+                        if (this.extractFilesHandler != null)
                         {
-                            this.f(args2);
+                            this.extractFilesHandler(args);
                         }
                     }
                 }
                 else
                 {
-                    FolderBrowserDialog dialog2 = new FolderBrowserDialog();
-                    dialog2.ShowNewFolderButton = true;
-                    if (dialog2.ShowDialog() != DialogResult.Cancel)
+                    FolderBrowserDialog dialog = new FolderBrowserDialog();
+                    dialog.ShowNewFolderButton = true;
+                    if (dialog.ShowDialog() != DialogResult.Cancel)
                     {
-                        SaveFileArgs args3 = new SaveFileArgs(dialog2.SelectedPath);
-                        foreach (ListViewItem item2 in this.fileList.SelectedItems)
+                        SaveFileArgs args = new SaveFileArgs(dialog.SelectedPath);
+                        foreach (ListViewItem item in this.fileList.SelectedItems)
                         {
-                            args3.fse.Add((FileSystemEntry)item2.Tag);
+                            args.fse.Add((FileSystemEntry)item.Tag);
                         }
-                        if (this.f != null)
+                        if (this.extractFilesHandler != null)
                         {
-                            this.f(args3);
+                            this.extractFilesHandler(args);
                         }
                     }
                 }
@@ -262,15 +261,13 @@ namespace XBoxISO
                 if (e.Button == MouseButtons.Right)
                 {
                     Point point = new Point(e.X, e.Y);
-                    ListViewItem itemAt = this.fileList.GetItemAt(e.X, e.Y);
                     if (this.fileList.SelectedItems.Count == 0)
                     {
                         return;
                     }
                     // Converted from list coordinates to this control's coordinates, because the
                     // menu is shown relative to this control.
-                    Point point2 = this.fileList.PointToScreen(point);
-                    Point p = base.PointToClient(point2);
+                    Point p = base.PointToClient(this.fileList.PointToScreen(point));
                     ContextMenu cMenu = new ContextMenu();
                     if (this.fileList.SelectedItems.Count > 1)
                     {
@@ -337,35 +334,24 @@ namespace XBoxISO
         {
             this.components = new Container();
             ComponentResourceManager manager = new ComponentResourceManager(typeof(FileSystemListBox));
-            Label label = new Label();
-            this.label2 = label;
-            ListView c = new ListView();
-            this.fileList = c;
-            ListViewGroup group1 = new ListViewGroup("Folders", HorizontalAlignment.Left);
-            group1.Header = "Folders";
-            group1.Name = "folders";
-            group1.Tag = "";
-            ListViewGroup group = new ListViewGroup("Files", HorizontalAlignment.Left);
-            group.Header = "Files";
-            group.Name = "files";
-            ColumnHeader header = new ColumnHeader();
-            this.fileNameColumn = header;
-            ColumnHeader header2 = new ColumnHeader();
-            this.sizeColumn = header2;
-            ColumnHeader header3 = new ColumnHeader();
-            this.attributesColumn = header3;
-            ImageList list = new ImageList(this.components);
-            this.imageList1 = list;
-            ComboBox box = new ComboBox();
-            this.pathBox = box;
-            Button button = new Button();
-            this.goButton = button;
-            Button button2 = new Button();
-            this.nextbutton = button2;
-            Button button3 = new Button();
-            this.backbutton = button3;
-            Button button4 = new Button();
-            this.upbutton = button4;
+            this.label2 = new Label();
+            this.fileList = new ListView();
+            ListViewGroup foldersGroup = new ListViewGroup("Folders", HorizontalAlignment.Left);
+            foldersGroup.Header = "Folders";
+            foldersGroup.Name = "folders";
+            foldersGroup.Tag = "";
+            ListViewGroup filesGroup = new ListViewGroup("Files", HorizontalAlignment.Left);
+            filesGroup.Header = "Files";
+            filesGroup.Name = "files";
+            this.fileNameColumn = new ColumnHeader();
+            this.sizeColumn = new ColumnHeader();
+            this.attributesColumn = new ColumnHeader();
+            this.imageList1 = new ImageList(this.components);
+            this.pathBox = new ComboBox();
+            this.goButton = new Button();
+            this.nextbutton = new Button();
+            this.backbutton = new Button();
+            this.upbutton = new Button();
             base.SuspendLayout();
             this.label2.AutoSize = true;
             this.label2.Location = new Point(-2, 0x26);
@@ -378,7 +364,7 @@ namespace XBoxISO
             this.fileList.Columns.AddRange(new ColumnHeader[] { this.fileNameColumn, this.sizeColumn, this.attributesColumn });
             this.fileList.Dock = DockStyle.Bottom;
             this.fileList.FullRowSelect = true;
-            this.fileList.Groups.AddRange(new ListViewGroup[] { group1, group });
+            this.fileList.Groups.AddRange(new ListViewGroup[] { foldersGroup, filesGroup });
             this.fileList.Location = new Point(0, 0x3e);
             this.fileList.Name = "fileList";
             this.fileList.ShowGroups = false;
@@ -453,7 +439,7 @@ namespace XBoxISO
             base.Controls.Add(this.upbutton);
             base.Name = "FileSystemListBox";
             base.Size = new Size(0x17a, 230);
-            base.Load += new EventHandler(this.UserControl1_Load);
+            base.Load += new EventHandler(this.FileSystemListBox_Load);
             base.ResumeLayout(false);
             base.PerformLayout();
         }
@@ -476,14 +462,12 @@ namespace XBoxISO
 
         public void openFile(object sender, EventArgs e)
         {
-            MenuItem mi = (MenuItem) sender;
-            this.doOpenFile(mi, false);
+            this.doOpenFile((MenuItem) sender, false);
         }
 
         public void openFileNotepad(object sender, EventArgs e)
         {
-            MenuItem mi = (MenuItem) sender;
-            this.doOpenFile(mi, true);
+            this.doOpenFile((MenuItem) sender, true);
         }
 
         /// <summary>
@@ -493,36 +477,36 @@ namespace XBoxISO
         /// </summary>
         protected virtual string[] getDetails(FileSystemEntry fse)
         {
-            string[] strArray = new string[3];
-            strArray[0] = fse.SourceFileName;
-            strArray[2] = fse.AttributeString;
+            string[] details = new string[3];
+            details[0] = fse.SourceFileName;
+            details[2] = fse.AttributeString;
             if (fse.IsFolder)
             {
-                int num = (int) (fse.Files.LogicalSizeOfFilesInFolder / ((long) 0x400));
-                if (num < 3)
+                int size = (int) (fse.Files.LogicalSizeOfFilesInFolder / 0x400);
+                if (size < 3)
                 {
-                    num = (int) fse.Files.LogicalSizeOfFilesInFolder;
-                    strArray[1] = num.ToString() + " bytes";
+                    size = (int) fse.Files.LogicalSizeOfFilesInFolder;
+                    details[1] = size.ToString() + " bytes";
                 }
                 else
                 {
-                    strArray[1] = num.ToString() + " KB";
+                    details[1] = size.ToString() + " KB";
                 }
             }
             else
             {
-                int num2 = (int) (fse.SourceFileLength / ((long) 0x400));
-                if (num2 < 3)
+                int size = (int) (fse.SourceFileLength / 0x400);
+                if (size < 3)
                 {
-                    num2 = (int) fse.SourceFileLength;
-                    strArray[1] = num2.ToString() + " bytes";
+                    size = (int) fse.SourceFileLength;
+                    details[1] = size.ToString() + " bytes";
                 }
                 else
                 {
-                    strArray[1] = num2.ToString() + " KB";
+                    details[1] = size.ToString() + " KB";
                 }
             }
-            return strArray;
+            return details;
         }
 
         public bool Initialised
@@ -662,9 +646,9 @@ namespace XBoxISO
                             ReplaceFileArgs rfa = new ReplaceFileArgs();
                             rfa.filename = dialog.FileName;
                             rfa.fse = tag;
-                            if (this.g != null)
+                            if (this.replaceFileHandler != null)
                             {
-                                this.g(rfa);
+                                this.replaceFileHandler(rfa);
                             }
                         }
                     }
@@ -677,7 +661,7 @@ namespace XBoxISO
             this.folderUp();
         }
 
-        private void UserControl1_Load(object sender, EventArgs e)
+        private void FileSystemListBox_Load(object sender, EventArgs e)
         {
         }
 

@@ -156,25 +156,25 @@ namespace XBoxISO
         /// Rounds up to a whole 2048-byte sector, so 3000 becomes 4096; exact multiples and 0 stay
         /// unchanged.
         /// </summary>
-        public static long roundup2048(long bob)
+        public static long roundup2048(long size)
         {
-            if (bob % 2048 != 0)
+            if (size % 2048 != 0)
             {
-                bob += (2048 - (bob % 2048));
+                size += (2048 - (size % 2048));
             }
-            return bob;
+            return size;
         }
 
         /// <summary>
         /// Same rounding for int sizes.
         /// </summary>
-        public static int roundup2048(int bob)
+        public static int roundup2048(int size)
         {
-            if (bob % 2048 != 0)
+            if (size % 2048 != 0)
             {
-                bob += (2048 - (bob % 2048));
+                size += (2048 - (size % 2048));
             }
-            return bob;
+            return size;
         }
 
         /// <summary>
@@ -496,7 +496,7 @@ namespace XBoxISO
             Special.Sort(new FSOutSectorComparer());
             
             {
-                if (ShrinkToEnd(Normal, (int)(LayerBreak), StartSector, false))
+                if (ShrinkToEnd(Normal, LayerBreak, StartSector, false))
                 {
                     if (ShrinkToStart(Special, EndSector, LayerBreak, false))
                     {
@@ -506,7 +506,7 @@ namespace XBoxISO
                     {
                         do
                         {
-                            if (!ShrinkToEnd(Normal, (int)(LayerBreak), StartSector, false))
+                            if (!ShrinkToEnd(Normal, LayerBreak, StartSector, false))
                             {
                                 return false;
                             }
@@ -517,7 +517,7 @@ namespace XBoxISO
                             Normal.Add(Special[0]);
                             Special.RemoveAt(0);
                         } while (!ShrinkToStart(Special, EndSector, LayerBreak, false));
-                        return ShrinkToEnd(Normal, (int)(LayerBreak), StartSector, false);
+                        return ShrinkToEnd(Normal, LayerBreak, StartSector, false);
                     }
                 }
                 else
@@ -536,7 +536,7 @@ namespace XBoxISO
                             Normal[0].StartSector = EndSector;
                             Special.Add(Normal[0]);
                             Normal.RemoveAt(0);
-                        } while (!ShrinkToEnd(Normal, (int)(LayerBreak), StartSector, false));
+                        } while (!ShrinkToEnd(Normal, LayerBreak, StartSector, false));
                         return ShrinkToStart(Special, EndSector, LayerBreak, false);
                     }
                     else

@@ -358,9 +358,9 @@ namespace StreamingFTP
 			} catch {
 				if (CommandSocket != null)
 					CommandSocket.Close();
-				string CMDString = CurrentFolder;
+				string Folder = CurrentFolder;
 				Connect();
-				ChangeFolder(CMDString);
+				ChangeFolder(Folder);
 				return doSendCommand(Command,out Reply);
 			}
 		}
@@ -371,9 +371,9 @@ namespace StreamingFTP
 				return doSendCommandGetSocket(Command);
 			} catch {
 				CommandSocket.Close();
-				string CMDString = CurrentFolder;
+				string Folder = CurrentFolder;
 				Connect();
-				ChangeFolder(CMDString);
+				ChangeFolder(Folder);
 				return doSendCommandGetSocket(Command);
 			}
 		}
@@ -500,14 +500,14 @@ namespace StreamingFTP
 			RawString = RawString.TrimEnd(Splitter);
 			Splitter[0] = ' ';
 
-			string[] fTest;
-			fTest = RawString.Split(Splitter, 9);
-			ret.Size = long.Parse(fTest[4]);
-			ret.FileName = fTest[8];
+			string[] fFields;
+			fFields = RawString.Split(Splitter, 9);
+			ret.Size = long.Parse(fFields[4]);
+			ret.FileName = fFields[8];
 			Splitter[0] = ':';
-			fTest = ret.FileName.Split(Splitter);
-			if (fTest.Length > 1)
-				ret.FileName = fTest[0] + ":";
+			fFields = ret.FileName.Split(Splitter);
+			if (fFields.Length > 1)
+				ret.FileName = fFields[0] + ":";
 			return ret;
 		}
 
@@ -531,8 +531,7 @@ namespace StreamingFTP
 				socket.Close();
 				throw new SystemException(Reply);
 			}
-			FtpStreamer Streamer = new FtpStreamer(InFile, CommandSocket, socket, no_more_response_needed);
-			return Streamer;
+			return new FtpStreamer(InFile, CommandSocket, socket, no_more_response_needed);
 		}
 
 		public Stream WriteFile(string FileName, string Folder, long FileSize)
@@ -571,8 +570,7 @@ namespace StreamingFTP
 				socket.Close();
 				throw new SystemException(Reply);
 			}
-			FtpStreamer Streamer = new FtpStreamer(InFile, CommandSocket, socket, no_more_response_needed);
-			return Streamer;
+			return new FtpStreamer(InFile, CommandSocket, socket, no_more_response_needed);
 		}
 
 		public Stream GetFile(string FileName, string Folder, long FileSize)
@@ -611,8 +609,7 @@ namespace StreamingFTP
 				socket.Close();
 				throw new SystemException(Reply);
 			}
-			FtpStreamer Streamer = new FtpStreamer(InFile, CommandSocket, socket, no_more_response_needed);
-			return Streamer;
+			return new FtpStreamer(InFile, CommandSocket, socket, no_more_response_needed);
 		}
 
 		public FTPFile[] GetFileList()
@@ -655,8 +652,8 @@ namespace StreamingFTP
 					throw new SystemException("Making folder " + sadd + " Failed: " + msg);
 			}
 			if (ret == 257) {
-				string[] CmdString = msg.Split(new char[] { '"' });
-				return CmdString[1];
+				string[] Parts = msg.Split(new char[] { '"' });
+				return Parts[1];
 			}
 			return FolderName;
 		}
@@ -669,8 +666,8 @@ namespace StreamingFTP
 			int ret = SendCommand("PWD", out msg);
 			if (ret != 257)
 				throw new SystemException("Couldnt get current path name");
-			string[] CmdSTring = msg.Split(new char[] { '"' });
-			CurrentFolder = CmdSTring[1];
+			string[] Parts = msg.Split(new char[] { '"' });
+			CurrentFolder = Parts[1];
 			HasFolderName = true;
 			return CurrentFolder;
 		}
